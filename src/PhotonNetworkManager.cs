@@ -19,7 +19,9 @@ namespace Fennelia.Networking.Photon
     {
         private LoadBalancingClient _photon;
         private NetworkRegion _currentRegion = NetworkRegion.Europe;
-        private readonly PhotonSettings _settings = null;
+        public const byte SERVER_TO_CLIENT_MESSAGE_INDEX = PhotonEventCodes.MESSAGE_FROM_SERVER;
+        public const byte CLIENT_TO_SERVER_MESSAGE_INDEX = PhotonEventCodes.MESSAGE_FROM_CLIENT;
+        private readonly PhotonSettings _settings;
         private readonly IAsyncTaskProcessor _asyncTaskProcessor = null;
         private Async<AsyncNetworkResponse> _defaultAsync;
         private Async<AsyncNetworkResponse<IFriend[]>> _friendsAsync;
@@ -697,13 +699,13 @@ namespace Fennelia.Networking.Photon
 
         public Async<AsyncNetworkResponse<IFriend[]>> FindFriends(string[] userIds)
         {
-            if (Photon.IsConnected)
+            if (!Photon.IsConnected)
                 return Async<AsyncNetworkResponse<IFriend[]>>.MakePrecompleted(
                     new AsyncNetworkResponse<IFriend[]>(false, null, NetworkError.NotConnected));
 
             _friendsAsync = new Async<AsyncNetworkResponse<IFriend[]>>();
 
-            if (Photon.OpJoinRandomOrCreateRoom(new OpJoinRandomRoomParams(), new EnterRoomParams()) == false)
+            if (Photon.OpFindFriends(userIds) == false)
             {
                 _asyncTaskProcessor.WaitForMainThread().Wait(() =>
                     _friendsAsync.Complete(new AsyncNetworkResponse<IFriend[]>(false, Array.Empty<IFriend>(),
@@ -772,6 +774,7 @@ namespace Fennelia.Networking.Photon
                 Async<AsyncNetworkResponse<INetworkGame>> retReconnectAsync = _reconnectAsync;
                 _reconnectAsync = null;
                 retReconnectAsync?.Complete(reconnectResponse);
+                onDisconnected?.Invoke(cause.ToString());
             });
         }
 
@@ -854,6 +857,8 @@ namespace Fennelia.Networking.Photon
         public void OnFriendListUpdate(List<FriendInfo> friendList)
         {
             Log("OnFriendListUpdate");
+            _asyncTaskProcessor.WaitForMainThread().Wait(() => _friendsAsync?.Complete(new AsyncNetworkResponse<IFriend[]>(
+                true, friendList.Select(x => new PhotonNetworkFriend(x)).ToArray<IFriend>(), NetworkError.None)));
         }
 
         public void OnCreatedRoom()
@@ -868,7 +873,7 @@ namespace Fennelia.Networking.Photon
         {
             Log("OnCreateRoomFailed");
             _asyncTaskProcessor.WaitForMainThread().Wait(() =>
-                _gameAsync?.Complete(new AsyncNetworkResponse<INetworkGame>(true, null, NetworkError.OperationFailed)));
+                _gameAsync?.Complete(new AsyncNetworkResponse<INetworkGame>(false, null, NetworkError.OperationFailed)));
         }
 
         public void OnJoinedRoom()

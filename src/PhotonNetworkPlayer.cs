@@ -67,7 +67,7 @@ namespace Fennelia.Networking.Photon
                 return Async<AsyncNetworkResponse>.MakePrecompleted(new AsyncNetworkResponse(false, NetworkError.NetworkService));
             }
 
-            _properties.Remove(key);
+            _properties[key] = null;
             return TryUploadProperties();
         }
 
