@@ -22,16 +22,10 @@ namespace Photon.Realtime
 
         public LoadBalancingClient(string masterAddress, string appId, string gameVersion, ConnectionProtocol protocol)
         {
-            AppId = appId;
-            AppVersion = gameVersion;
-            TransportProtocol = protocol;
             LoadBalancingPeer = new LoadBalancingPeer(this);
             LocalPlayer = new Player(this) { IsLocal = true };
         }
 
-        public string AppId { get; }
-        public string AppVersion { get; }
-        public ConnectionProtocol TransportProtocol { get; }
         public LoadBalancingPeer LoadBalancingPeer { get; }
         public bool EnableLobbyStatistics { get; set; }
         public PhotonPortDefinition ServerPortOverrides { get; set; }

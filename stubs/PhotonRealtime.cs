@@ -48,9 +48,7 @@ namespace Photon.Realtime
 
     public struct PhotonPortDefinition
     {
-        public ushort UdpPort;
-
-        public static readonly PhotonPortDefinition AlternativeUdpPorts = new PhotonPortDefinition { UdpPort = 27000 };
+        public static readonly PhotonPortDefinition AlternativeUdpPorts = new PhotonPortDefinition();
     }
 
     public class TypedLobby
@@ -122,7 +120,6 @@ namespace Photon.Realtime
         public string UserId { get; set; }
         public bool IsOnline { get; set; }
         public string Room { get; set; }
-        public bool IsInRoom => !string.IsNullOrEmpty(Room);
     }
 
     public class ErrorInfo

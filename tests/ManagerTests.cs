@@ -154,13 +154,13 @@ namespace Tests
         public void JoinRandomOrCreateGameJoinsAMatchingGameOrCreatesOne()
         {
             var lobby = Loop.NewId();
-            INetworkGame JoinRandom(string gameType) => _loop.Await(_loop.Connected().JoinRandomOrCreateGame(
+            INetworkGame JoinRandom(byte gameType) => _loop.Await(_loop.Connected().JoinRandomOrCreateGame(
                 new JoinRandomGameSettings { UniqueLobbyId = lobby, ExpectedCustomProperties = { ["gt"] = gameType } },
                 new CreateGameSettings { CustomProperties = { ["gt"] = gameType } })).result;
 
-            var first = JoinRandom("duel");
-            Assert.Equal(first.gameId, JoinRandom("duel").gameId);
-            Assert.NotEqual(first.gameId, JoinRandom("coop").gameId);
+            var first = JoinRandom(1);
+            Assert.Equal(first.gameId, JoinRandom(1).gameId);
+            Assert.NotEqual(first.gameId, JoinRandom(2).gameId);
         }
 
         [Fact]
