@@ -59,7 +59,7 @@ namespace Fennelia.Networking.Photon
 				        SendOptions.SendReliable
 			        );
 			        
-			        var kb = _game._photon.LoadBalancingPeer.ByteCountLastOperation / 1024;
+			        var kb = _game._photon.LoadBalancingPeer.ByteCountLastOperation / 1024f;
 					TotalSentKiloBytes += kb;
 					_game.LogActivity($"Client sent {msg.LogMessage} ({msgPart.PackageIndex + 1}/{msgPart.TotalPackages}) - {kb}kb");
 					if (_enableVerboseLogging && sent) {UnityEngine.Debug.Log($"Server: Succeeded to send message part to master client: {msgPart.PackageIndex}/{msgPart.TotalPackages}");}
@@ -96,7 +96,7 @@ namespace Fennelia.Networking.Photon
         }
 
         public int RoundTripTime => _game._photon.LoadBalancingPeer.RoundTripTime;
-        public int TotalSentKiloBytes { get; private set; } 
+        public float TotalSentKiloBytes { get; private set; } 
         
         public void Dispose()
         {

@@ -489,7 +489,7 @@ namespace Fennelia.Networking.Photon
                         true,
                         _cachedRoomList.Values.Select(x => new PhotonNetworkGameInfo(x))
                             .ToArray<INetworkGameInfo>(),
-                    NetworkError.Unknown));
+                    NetworkError.None));
             }
 
             return retAsync;
@@ -763,8 +763,7 @@ namespace Fennelia.Networking.Photon
                             CompleteDefaultAsync(new AsyncNetworkResponse(false, NetworkError.AuthenticationFailed));
                             break;
                         default:
-                            UnityEngine.Debug.LogError(
-                                $"Could not complete the default async when the game was trying to connect. Unhandled cause! {cause}");
+                            CompleteDefaultAsync(new AsyncNetworkResponse(false, NetworkError.ConnectionLost));
                             break;
                     }
                 }
@@ -924,7 +923,7 @@ namespace Fennelia.Networking.Photon
             Log("OnJoinRandomFailed");
             _asyncTaskProcessor.WaitForMainThread().Wait(() =>
                 _gameAsync?.Complete(
-                    new AsyncNetworkResponse<INetworkGame>(true, null, NetworkError.ConnectionLost)));
+                    new AsyncNetworkResponse<INetworkGame>(false, null, NetworkError.ConnectionLost)));
         }
 
         public void OnLeftRoom()

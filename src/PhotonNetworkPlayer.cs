@@ -79,8 +79,8 @@ namespace Fennelia.Networking.Photon
                 x.Add(kvp.Key, kvp.Value);
             }
 
-            _player.SetCustomProperties(x);
-            return Async<AsyncNetworkResponse>.MakePrecompleted(new AsyncNetworkResponse(true, NetworkError.Unknown));
+            bool sent = _player.SetCustomProperties(x);
+            return Async<AsyncNetworkResponse>.MakePrecompleted(new AsyncNetworkResponse(sent, sent ? NetworkError.Unknown : NetworkError.CallerNotInRoom));
         }
 
         public void Dispose()

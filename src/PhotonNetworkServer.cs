@@ -84,7 +84,7 @@ namespace Fennelia.Networking.Photon
                         raiseEventOptions  : new RaiseEventOptions(){TargetActors = new []{playerId}},
                         sendOptions        : SendOptions.SendReliable);
 
-                    var kbSentOverNetwork = _game._photon.LoadBalancingPeer.ByteCountLastOperation / 1024;
+                    var kbSentOverNetwork = _game._photon.LoadBalancingPeer.ByteCountLastOperation / 1024f;
 
                     _game.LogActivity($"Server sent {msg.LogMessage} ({x.PackageIndex+1}/{x.TotalPackages}) - {kbSentOverNetwork}kb");
 

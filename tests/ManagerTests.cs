@@ -93,6 +93,13 @@ namespace Tests
             Assert.True(_loop.Await(manager.LeaveLobby()).success);
             Assert.False(manager.isInLobby);
             Assert.Equal(NetworkError.RequestRejected, _loop.Await(manager.LeaveLobby()).error);
+
+            var userId = Loop.NewId();
+            var dropped = _loop.Connected(userId);
+            var join = dropped.JoinLobby("lobby");
+            PhotonServer.DropClient(userId);
+            Assert.Equal(NetworkError.ConnectionLost, _loop.Await(join).error);
+            Assert.True(_loop.Await(dropped.Connect(userId, "n", NetworkRegion.Europe, Loop.Auth)).success);
         }
 
         [Fact]
@@ -161,6 +168,11 @@ namespace Tests
             var first = JoinRandom(1);
             Assert.Equal(first.gameId, JoinRandom(1).gameId);
             Assert.NotEqual(first.gameId, JoinRandom(2).gameId);
+
+            var taken = _loop.Await(_loop.Connected().JoinRandomOrCreateGame(
+                new JoinRandomGameSettings { UniqueLobbyId = lobby, ExpectedCustomProperties = { ["gt"] = (byte)3 } },
+                new CreateGameSettings { UniqueLobbyId = first.gameId }));
+            Assert.False(taken.success);
         }
 
         [Fact]

@@ -83,7 +83,7 @@ namespace Fennelia.Networking
         Action<byte, object> onSimpleMessageReceived { get; set; }
         bool ShouldCompressMessages { get; }
         int RoundTripTime { get; }
-        int TotalSentKiloBytes { get; }
+        float TotalSentKiloBytes { get; }
         Async<AsyncNetworkResponse> Send(NetworkMessage msg);
         void SendSimple(byte identifier, object data, int[] targets, bool reliable = false);
     }
