@@ -133,7 +133,7 @@ namespace Photon.Realtime
                 expected.Keys.Cast<object>().All(key => r.LobbyKeys.Contains(key as string) && Equals(r.Props[key], expected[key])));
             if (room != null)
                 Enter(client, room, false);
-            else if (createParams.RoomName != null && Find(client.Region, createParams.RoomName) != null)
+            else if (Find(client.Region, createParams.RoomName) != null)
                 client.Post(() => client.Call<IMatchmakingCallbacks>(t =>
                     t.OnJoinRandomFailed(ErrorCode.GameIdAlreadyExists, $"A game named {createParams.RoomName} exists already")));
             else
