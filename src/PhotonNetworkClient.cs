@@ -22,7 +22,7 @@ namespace Fennelia.Networking.Photon
 		}
         
         
-        private void HandleHostSwitched(INetworkPlayer obj) => OnHostSwitched.SafeInvoke(obj);
+        private void HandleHostSwitched(INetworkPlayer newHost) => OnHostSwitched.SafeInvoke(newHost);
 
         public int localPlayerId => _game.localPlayer?.id ?? -1;
         public bool isMasterClient => _game.localPlayer?.isServer ?? false ;
@@ -54,7 +54,7 @@ namespace Fennelia.Networking.Photon
 		        {
 			        var sent = _game._photon.OpRaiseEvent(
 				        PhotonNetworkManager.CLIENT_TO_SERVER_MESSAGE_INDEX,
-				        (Hashtable) msgPart.ConvertToSendableHashtable(),
+				        msgPart.ConvertToSendableHashtable(),
 				        new RaiseEventOptions() {TargetActors = new []{ _game._photon.CurrentRoom.MasterClientId }},
 				        SendOptions.SendReliable
 			        );

@@ -73,13 +73,13 @@ namespace Fennelia.Networking.Photon
 
         Async<AsyncNetworkResponse> TryUploadProperties()
         {
-            var x = new ExitGames.Client.Photon.Hashtable();
+            var hashtable = new ExitGames.Client.Photon.Hashtable();
             foreach (var kvp in _properties)
             {
-                x.Add(kvp.Key, kvp.Value);
+                hashtable.Add(kvp.Key, kvp.Value);
             }
 
-            bool sent = _player.SetCustomProperties(x);
+            bool sent = _player.SetCustomProperties(hashtable);
             return Async<AsyncNetworkResponse>.MakePrecompleted(new AsyncNetworkResponse(sent, sent ? NetworkError.Unknown : NetworkError.CallerNotInRoom));
         }
 

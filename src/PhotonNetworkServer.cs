@@ -76,27 +76,27 @@ namespace Fennelia.Networking.Photon
 
             if (_game?._photon?.CurrentRoom != null)
             {
-                foreach (var x in PartialNetworkMessage.SplitNetworkMessage(msg, _game._photon.CurrentRoom.MasterClientId))
+                foreach (var msgPart in PartialNetworkMessage.SplitNetworkMessage(msg, _game._photon.CurrentRoom.MasterClientId))
                 {
                     var sent = _game._photon.OpRaiseEvent(
                         eventCode       : PhotonEventCodes.MESSAGE_FROM_SERVER,
-                        customEventContent : x.ConvertToSendableHashtable(),
+                        customEventContent : msgPart.ConvertToSendableHashtable(),
                         raiseEventOptions  : new RaiseEventOptions(){TargetActors = new []{playerId}},
                         sendOptions        : SendOptions.SendReliable);
 
                     var kbSentOverNetwork = _game._photon.LoadBalancingPeer.ByteCountLastOperation / 1024f;
 
-                    _game.LogActivity($"Server sent {msg.LogMessage} ({x.PackageIndex+1}/{x.TotalPackages}) - {kbSentOverNetwork}kb");
+                    _game.LogActivity($"Server sent {msg.LogMessage} ({msgPart.PackageIndex+1}/{msgPart.TotalPackages}) - {kbSentOverNetwork}kb");
 
                     if (_enableVerboseLogging && sent)
                     {
-                        Debug.Log($"Server: Succeeded to send message part to remote client ({playerId}): {x.PackageIndex}/{x.TotalPackages}");
+                        Debug.Log($"Server: Succeeded to send message part to remote client ({playerId}): {msgPart.PackageIndex}/{msgPart.TotalPackages}");
                     }
 
                     if (!sent)
                     {
                         allSent = false;
-                        Debug.Log($"Server: FAILED to send message part to remote client ({playerId}): {x.PackageIndex}/{x.TotalPackages}");
+                        Debug.Log($"Server: FAILED to send message part to remote client ({playerId}): {msgPart.PackageIndex}/{msgPart.TotalPackages}");
                     }
                 }
             }
@@ -129,23 +129,23 @@ namespace Fennelia.Networking.Photon
 
             if (_game?._photon?.CurrentRoom != null)
             {
-                foreach (var x in PartialNetworkMessage.SplitNetworkMessage(msg, _game._photon.CurrentRoom.MasterClientId))
+                foreach (var msgPart in PartialNetworkMessage.SplitNetworkMessage(msg, _game._photon.CurrentRoom.MasterClientId))
                 {
                     var sent = _game._photon.OpRaiseEvent(
                         PhotonEventCodes.MESSAGE_FROM_SERVER,
-                        x.ConvertToSendableHashtable(),     
+                        msgPart.ConvertToSendableHashtable(),     
                         RaiseEventOptions.Default,
                         SendOptions.SendReliable);
 
                     if (_enableVerboseLogging && sent)
                     {
-                        Debug.Log($"Server: Succeeded to send message part to all clients {x.PackageIndex}/{x.TotalPackages}");
+                        Debug.Log($"Server: Succeeded to send message part to all clients {msgPart.PackageIndex}/{msgPart.TotalPackages}");
                     }
 
                     if (!sent)
                     {
                         allSent = false;
-                        Debug.Log($"Server: FAILED to send message part to all clients {x.PackageIndex}/{x.TotalPackages}");
+                        Debug.Log($"Server: FAILED to send message part to all clients {msgPart.PackageIndex}/{msgPart.TotalPackages}");
                     }
                 }
             }
